@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using _Talteto.Setup.Core;
+
+namespace _Talteto.Setup.Controls.Pages
+{
+    /// <summary>
+    /// Interaction logic for CheckRequirementsPage.xaml
+    /// </summary>
+    public partial class CheckRequirementsPage : WizardPage
+    {
+        public CheckRequirementsPage() : base()
+        {
+            InitializeComponent();
+        }
+
+        private void WizardPage_Loaded(object sender, WizardChangeStepEventArgs e)
+        {
+            CheckRequirements();
+        }
+
+
+        /// <summary>
+        /// Finds every loaded type that implements IRequirement, creates it with its parameterless
+        /// constructor and runs its check on a worker thread. The requirement page is inserted only
+        /// when at least one check fails. It then receives every requirement found, passing ones
+        /// included.
+        /// </summary>
+        private void CheckRequirements()
+        {
+            List<IRequirement> requirementClasses = new List<IRequirement>();
+            bool addPage = false;
+            BackgroundWorker checkRequirementWorker = new BackgroundWorker();
+            checkRequirementWorker.DoWork += (object o, DoWorkEventArgs e2) =>
+            {
+                foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
+                {
+                    foreach (Type type in asm.GetTypes())
+                    {
+                        if (type.GetInterface("IRequirement") != null)
+                        {
+                            IRequirement requirement = Activator.CreateInstance(type) as IRequirement;
+                            if (requirement != null)
+                            {
+                                requirementClasses.Add(requirement);
+                                if (!requirement.CheckRequirement())
+                                {
+                                    addPage = true;
+                                }
+                            }
+                        }
+                    }
+                }
+            };
+            // This is raised on the thread that started the worker, so the wizard is changed from
+            // the UI thread. SyncNext runs whether or not a page was added.
+            checkRequirementWorker.RunWorkerCompleted += (object o, RunWorkerCompletedEventArgs e2) =>
+            {
+                if (addPage == true)
+                {
+                    Wizard.InsertAfter(this, new RequirementPage(requirementClasses));
+                }
+                SyncNext();
+            };
+            checkRequirementWorker.RunWorkerAsync();
+        }
+
+    }
+}

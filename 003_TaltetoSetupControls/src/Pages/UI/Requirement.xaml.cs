@@ -1,0 +1,20 @@
+using System.Windows;
+using System.Windows.Controls;
+using _Talteto.Setup.Core.Management;
+using _Talteto.Setup.Core.Utils;
+
+namespace _Talteto.Setup.Controls.Pages.UI
+{
+    /// <summary>
+    /// Interaction logic for RequirementPage.xaml
+    /// </summary>
+    public partial class Requirement : WizardPage
+    {
+        /// <summary>
+        /// Only the implicit WizardPage base constructor runs here; it sets no page state.
+        /// </summary>
+        public Requirement()
+        {
+        }
+    }
+}

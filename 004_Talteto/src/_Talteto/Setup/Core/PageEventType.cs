@@ -1,0 +1,15 @@
+namespace _Talteto.Setup.Core {
+    /// <summary>
+    /// Mirrors the page callbacks of IWizardPage. CanClose has no entry.
+    /// </summary>
+    public enum PageEventType
+    {
+        Back,
+        Next,
+        Cancel,
+        Finish,
+        Entering,
+        Entered,
+        PageLoaded
+    }
+}
