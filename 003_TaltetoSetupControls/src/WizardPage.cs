@@ -230,9 +230,9 @@ namespace _Talteto.Setup.Controls
         public event EventHandler<WizardChangeStepEventArgs> PageLoaded
         {
             // Named PageLoaded because FrameworkElement already has a Loaded event. It is stored
-            // under PageEventType.Loaded.
-            add => Events.AddHandler(mObjects[PageEventType.Loaded], value);
-            remove => Events.RemoveHandler(mObjects[PageEventType.Loaded], value);
+            // under PageEventType.PageLoaded.
+            add => Events.AddHandler(mObjects[PageEventType.PageLoaded], value);
+            remove => Events.RemoveHandler(mObjects[PageEventType.PageLoaded], value);
         }
 
         /// <summary>
@@ -349,7 +349,7 @@ namespace _Talteto.Setup.Controls
         /// <returns><see langword="true" /> if successful, otherwise, false to cancel the execution</returns>
         public virtual bool OnPageLoaded()
         {
-            var res = OnRaiseEvent(PageEventType.Loaded);
+            var res = OnRaiseEvent(PageEventType.PageLoaded);
             return !res.HasValue || res.Value;
         }
 

@@ -8,7 +8,7 @@ namespace _Talteto.Setup.Controls.Dialog
     /// <summary>
     /// Shows exception error messages of the Setup with optional log file
     /// </summary>
-    public class ErrorDetailsDialog : Window
+    public class ErrorDetailsDialog : System.Windows.Window
     {
         protected Button mOKButton;
         protected Button mOpenLogButton;

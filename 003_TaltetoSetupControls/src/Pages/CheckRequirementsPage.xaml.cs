@@ -17,6 +17,7 @@ namespace _Talteto.Setup.Controls.Pages
         public CheckRequirementsPage() : base()
         {
             InitializeComponent();
+            WizardPageType = PageType.Transitionary;
         }
 
         private void WizardPage_Loaded(object sender, WizardChangeStepEventArgs e)

@@ -48,6 +48,10 @@ namespace _Talteto.Setup.Controls.Pages
         public EulaPage(bool showWibuEula = false)
         {
             this.InitializeComponent();
+            this.mEulaPage = this;
+            this.Entered += this.WizardPage_Entered;
+            this.MoveNext += this.WizardPage_MoveNext;
+            this.MoveBack += this.WizardPage_MoveBack;
             // Set after InitializeComponent, which is fine because it is first read in
             // WizardPage_Entered.
             this.mShowWibuEula = showWibuEula;
@@ -69,8 +73,8 @@ namespace _Talteto.Setup.Controls.Pages
         }
 
         /// <summary>
-        /// Ids 0 to 2 are the page root, the stack panel and the checkbox. The root's Tag marks
-        /// that this page was entered before.
+        /// Ids 1 and 2 are the stack panel and the checkbox; the page root, whose Tag marks that
+        /// this page was entered before, is the page itself.
         /// </summary>
         void IComponentConnector.Connect(int connectionId, object target)
         {

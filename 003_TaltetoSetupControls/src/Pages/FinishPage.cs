@@ -20,6 +20,7 @@ namespace _Talteto.Setup.Controls.Pages
         {
             mMode = mode;
             InitializeComponent();
+            WizardPageType = PageType.Finished;
         }
 
         [DebuggerNonUserCode]
@@ -35,13 +36,12 @@ namespace _Talteto.Setup.Controls.Pages
             Uri resourceLocator = null;
             switch(mMode)
             {
-                case InstallationMode.modify:
-                case InstallationMode.repair:
-                case InstallationMode.change:
-                case InstallationMode.upgrade:
+                case InstallationMode.Install:
+                case InstallationMode.Reinstall:
+                case InstallationMode.Upgrade:
                     resourceLocator = new Uri("/Setup.Controls;component/pages/ui/finishinstallpage.xaml", System.UriKind.Relative);
                     break;
-                case InstallationMode.uninstall:
+                case InstallationMode.Uninstall:
                     resourceLocator = new Uri("/Setup.Controls;component/pages/ui/finishremovepage.xaml", System.UriKind.Relative);
                     break;
             }

@@ -22,6 +22,8 @@ namespace _Talteto.Setup.Controls.Pages
         public InitializePage()
         {
             InitializeComponent();
+            WizardPageType = PageType.TransitionaryOnetime;
+            PageLoaded += WizardPage_Loaded;
         }
 
         public void InitializeComponent()

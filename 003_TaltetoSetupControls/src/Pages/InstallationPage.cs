@@ -30,6 +30,8 @@ namespace _Talteto.Setup.Controls.Pages
             mInstallMode = mode;
 
             InitializeComponent();
+            WizardPageType = mode == InstallationMode.Uninstall ? PageType.Remove : PageType.Install;
+            PageLoaded += WizardPage_Loaded;
         }
 
         public void InitializeComponent()
@@ -45,13 +47,12 @@ namespace _Talteto.Setup.Controls.Pages
 
             switch (mInstallMode)
             {
-                case InstallationMode.modify:
-                case InstallationMode.repair:
-                case InstallationMode.change:
-                case InstallationMode.upgrade:
+                case InstallationMode.Install:
+                case InstallationMode.Reinstall:
+                case InstallationMode.Upgrade:
                     resourceLocator = new Uri("/Setup.Controls;component/pages/ui/InstallationPage.xaml", System.UriKind.Relative);
                     break;
-                case InstallationMode.uninstall:
+                case InstallationMode.Uninstall:
                     resourceLocator = new Uri("/Setup.Controls;component/pages/ui/RemovalPage.xaml", System.UriKind.Relative);
                     break;
             }
@@ -131,20 +132,20 @@ namespace _Talteto.Setup.Controls.Pages
                 // do the actual installation
                 switch (mInstallMode)
                 {
-                    case InstallationMode.modify:
-                    case InstallationMode.upgrade:
+                    case InstallationMode.Install:
+                    case InstallationMode.Upgrade:
                         MsiConnection.Instance.Install();
                         break;
-                    case InstallationMode.uninstall:
+                    case InstallationMode.Uninstall:
                         MsiConnection.Instance.Uninstall();
                         break;
 
                     // Repair removes the product and then installs it again, in that order.
-                    case InstallationMode.repair:
+                    case InstallationMode.Reinstall:
                         MsiConnection.Instance.Uninstall();
                         MsiConnection.Instance.Install();
                         break;
-                    // The change mode is not handled here and ends on the error page.
+                    // Any other mode is not handled here and ends on the error page.
                     default:
                         throw new MsiException("Installation mode not supported");
                 }

@@ -32,7 +32,7 @@ namespace _Talteto.Setup.Controls.Pages
                 return;
             }
             mContentLoaded = true;
-            Uri resourceLocator = new Uri("/Setup.Controls;component/pages/ui/NeverVersionPage.xaml", UriKind.Relative);
+            Uri resourceLocator = new Uri("/Setup.Controls;component/pages/ui/NewerVersionPage.xaml", UriKind.Relative);
             System.Windows.Application.LoadComponent(this, resourceLocator);
             IsPageComplete = false;
         }

@@ -23,7 +23,7 @@ namespace _Talteto.Setup.Controls.Pages
         }
 
         /// <summary>
-        /// A mode outside the five listed loads no layout at all.
+        /// A mode outside the four listed loads no layout at all.
         /// </summary>
         public void InitializeComponent()
         {
@@ -37,13 +37,12 @@ namespace _Talteto.Setup.Controls.Pages
             Uri resourceLocator = null;
             switch (mMode)
             {
-                case InstallationMode.modify:
-                case InstallationMode.repair:
-                case InstallationMode.change:
-                case InstallationMode.upgrade:
+                case InstallationMode.Install:
+                case InstallationMode.Reinstall:
+                case InstallationMode.Upgrade:
                     resourceLocator = new Uri("/Setup.Controls;component/pages/ui/ReadyInstallPage.xaml", System.UriKind.Relative);
                     break;
-                case InstallationMode.uninstall:
+                case InstallationMode.Uninstall:
                     resourceLocator = new Uri("/Setup.Controls;component/pages/ui/ReadyRemovePage.xaml", System.UriKind.Relative);
                     break;
             }

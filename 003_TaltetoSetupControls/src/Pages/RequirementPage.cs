@@ -49,6 +49,9 @@ namespace _Talteto.Setup.Controls.Pages
             mIRequirementClasses = requirementClasses;
 
             InitializeComponent();
+            Entered += WizardPage_Entered;
+            MoveNext += WizardPage_Move;
+            MoveBack += WizardPage_Move;
         }
 
         public void InitializeComponent()

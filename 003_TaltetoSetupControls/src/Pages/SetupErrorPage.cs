@@ -23,6 +23,7 @@ namespace _Talteto.Setup.Controls.Pages
         {
             mError = error;
             InitializeComponent();
+            WizardPageType = PageType.Error;
             // Building this page closes every installer session, even before the page is shown.
             MsiConnection.Instance.CloseAll();
         }

@@ -20,10 +20,11 @@ namespace _Talteto.Setup.Controls.Pages
         {
             mInstallModes = installModeCollection;
             InitializeComponent();
+            Entered += WizardPage_Entered;
         }
 
         /// <summary>
-        /// Modify takes precedence over uninstall when choosing the layout. A collection holding
+        /// Install takes precedence over Uninstall when choosing the layout. A collection holding
         /// neither loads no layout.
         /// </summary>
         public void InitializeComponent()
@@ -36,11 +37,11 @@ namespace _Talteto.Setup.Controls.Pages
             _contentLoaded = true;
 
             Uri resourceLocator = null;
-            if (mInstallModes.Contains(InstallationMode.modify) == true)
+            if (mInstallModes.Contains(InstallationMode.Install) == true)
             {
                 resourceLocator = new Uri("/Setup.Controls;component/pages/ui/WelcomeInstallPage.xaml", System.UriKind.Relative);
             }
-            else if (mInstallModes.Contains(InstallationMode.uninstall) == true)
+            else if (mInstallModes.Contains(InstallationMode.Uninstall) == true)
             {
                 resourceLocator = new Uri("/Setup.Controls;component/pages/ui/WelcomeRemovePage.xaml", System.UriKind.Relative);
             }

@@ -40,7 +40,7 @@ namespace _Talteto.Setup
             catch (Exception ex)
             {
                 Trace.WriteLine(ex.ToString());
-                return (int)SetupError.ComandLineParserError;
+                return (int)SetupError.ErrorReadingCommandLine;
             }
 
             // Loaded before PRODUCTINFOFILE handling because printing reads the product
@@ -54,7 +54,7 @@ namespace _Talteto.Setup
                 { 
                      MessageBox.Show("No product description found");
                 }
-                return (int)SetupError.ProductInfoError;
+                return (int)SetupError.NoProductAssemblyFound;
             }
 
             //print ProductInfoFile and exit
@@ -68,7 +68,7 @@ namespace _Talteto.Setup
             if(!string.IsNullOrWhiteSpace(mProductInformation.MSIFile) && File.Exists(mProductInformation.MSIFile))
             {
                 var platform = Helper.GetTargetPlatform(mProductInformation.MSIFile);
-                // Only x64 packages can pass, and only on a 64-bit OS; x86 and WrongPlatform
+                // Only x64 packages can pass, and only on a 64-bit OS; x86 and unknown
                 // always fail here. Values outside these three cases fall through unchecked, and a
                 // missing MSI file skips the check altogether.
                 switch ((int) platform)
@@ -86,12 +86,12 @@ namespace _Talteto.Setup
                                                 + " Setup: " + platform);
                             }
 
-                            return (int) SetupError.WrongPlatform;
+                            return (int) SetupError.WrongTargetPlatform;
                         }
 
                         break;
 
-                    case (int)Helper.Platform.WrongPlatform:
+                    case (int)Helper.Platform.unknown:
                     case (int)Helper.Platform.x86:
                         Trace.WriteLine("Wrong target platform (system: "
                                         + (Environment.Is64BitOperatingSystem ? "x64" : "x86")
@@ -103,7 +103,7 @@ namespace _Talteto.Setup
                                             + " Setup: " + platform);
                         }
 
-                        return (int) SetupError.WrongPlatform;
+                        return (int) SetupError.WrongTargetPlatform;
                 }
             }
             //check user account and set flag
@@ -157,7 +157,7 @@ namespace _Talteto.Setup
 
         /// <summary>
         /// Exactly one "*Product.dll" beside this executable must exist; with none or several,
-        /// mProductInformation stays null and Main reports ProductInfoError. Load failures are only
+        /// mProductInformation stays null and Main reports NoProductAssemblyFound. Load failures are only
         /// traced.
         /// </summary>
         private static void LoadProductInformation()
@@ -208,7 +208,7 @@ namespace _Talteto.Setup
         {
             if (string.IsNullOrEmpty(file))
             {
-                return SetupError.ParamError;
+                return SetupError.ErrorWritingProductInfo;
             }
 
             //
@@ -262,7 +262,7 @@ namespace _Talteto.Setup
             try
             {
                 // FileMode.Create truncates an existing file. Any open or write failure is
-                // reported as ParamError.
+                // reported as ErrorWritingProductInfo.
                 using (var fs = File.Open(file, FileMode.Create, FileAccess.Write))
                 {
                     using (var sw = new StreamWriter(fs))
@@ -291,7 +291,7 @@ namespace _Talteto.Setup
             }
             catch (Exception)
             {
-                return SetupError.ParamError;
+                return SetupError.ErrorWritingProductInfo;
             }
 
             return SetupError.Success;

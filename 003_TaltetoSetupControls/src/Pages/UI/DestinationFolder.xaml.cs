@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using _Talteto.Setup.Core.Management;
 using Path = System.IO.Path;
 
 namespace _Talteto.Setup.Controls.Pages.UI

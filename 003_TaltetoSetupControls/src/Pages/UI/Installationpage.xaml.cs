@@ -1,6 +1,4 @@
-using _Talteto.Setup.Core.Management;
 using _Talteto.Setup.Controls;
-using _Talteto.Setup.Core.Utils;
 
 namespace _Talteto.Setup.Controls.Pages.UI
 {

@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using _Talteto.Setup.Core.Management;
-using _Talteto.Setup.Core.Utils;
 
 namespace _Talteto.Setup.Controls.Pages.UI
 {

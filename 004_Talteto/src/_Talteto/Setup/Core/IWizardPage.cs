@@ -59,6 +59,11 @@ namespace _Talteto.Setup.Core
         Transitionary,          // is for e.g. installationpage, can be added multiple times
         TransitionaryOnetime,   // is for e.g. installationpage, can be added once
         Install,
-        Remove
+        Remove,
+        Total,
+        Error,
+        ErrorCancel,
+        ErrorFinish,
+        Finished
     };
 }

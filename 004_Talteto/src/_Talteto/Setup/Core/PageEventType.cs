@@ -4,8 +4,8 @@ namespace _Talteto.Setup.Core {
     /// </summary>
     public enum PageEventType
     {
-        Back,
-        Next,
+        MoveBack,
+        MoveNext,
         Cancel,
         Finish,
         Entering,
