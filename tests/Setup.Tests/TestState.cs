@@ -24,6 +24,7 @@ namespace Setup.Tests
             SetStatic(typeof(Installer), "sLastErrorInfo", string.Empty);
             var info = typeof(Installer).GetField("sSoftwareServiceInfo", BindingFlags.NonPublic | BindingFlags.Static);
             info.SetValue(null, System.Activator.CreateInstance(info.FieldType));
+            SetStatic(typeof(SoftwareUnitSetupCommonActions.Util.Logger), "sLogFile", string.Empty);
         }
 
         public static void SetStatic(System.Type type, string name, object value)

@@ -88,8 +88,10 @@ namespace _Talteto.Setup.ProductInformation
       ReadSWUInformation();
       // ReadSWUInformation must run first: the product code tested here is derived from FullName,
       // so an already installed unit with the same name, platform, version and system software is
-      // found and the uninstall path is taken.
-      if (SharpSetup.Base.MsiConnection.IsProductInstalled(new System.Guid(mSWUInformation.ProductCode)))
+      // found and the uninstall path is taken. Without a product code (see ReadSWUInformation) the
+      // install path is taken and reports the queued error.
+      if (!string.IsNullOrEmpty(mSWUInformation.ProductCode)
+          && SharpSetup.Base.MsiConnection.IsProductInstalled(new System.Guid(mSWUInformation.ProductCode)))
       {
         Logger.Out("ProductInformation uninstall ini path={0}", UninstallIniPath);
         DetermineParameterAtUninstall();
