@@ -459,8 +459,8 @@ namespace SoftwareUnitInstaller
 
             // The 32-bit registry view is used, so on 64-bit Windows the redirected 32-bit branch
             // is read.
-            RegistryKey localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-            RegistryKey softwareUnitsKey = localMachineKey.OpenSubKey("SOFTWARE\\Talteto Automation\\EVVARIO\\SoftwareUnits");
+            using (RegistryKey localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+            using (RegistryKey softwareUnitsKey = localMachineKey.OpenSubKey("SOFTWARE\\Talteto Automation\\EVVARIO\\SoftwareUnits"))
             foreach (string systemSoftwareId2 in softwareUnitsKey.GetSubKeyNames())
             {
                 if (systemSoftwareId2.Equals(systemSoftwareName, StringComparison.InvariantCultureIgnoreCase) != true)
@@ -468,7 +468,7 @@ namespace SoftwareUnitInstaller
                     continue;
                 }
 
-                RegistryKey systemSoftwareKey = softwareUnitsKey.OpenSubKey(systemSoftwareId2);
+                using (RegistryKey systemSoftwareKey = softwareUnitsKey.OpenSubKey(systemSoftwareId2))
                 foreach (string platform2 in systemSoftwareKey.GetSubKeyNames())
                 {
                     if (platform2.Equals(swUnitPlatform, StringComparison.InvariantCultureIgnoreCase) != true)
@@ -476,7 +476,7 @@ namespace SoftwareUnitInstaller
                         continue;
                     }
 
-                    RegistryKey platformKey = systemSoftwareKey.OpenSubKey(platform2);
+                    using (RegistryKey platformKey = systemSoftwareKey.OpenSubKey(platform2))
                     foreach (string swId2 in platformKey.GetSubKeyNames())
                     {
                         if (swId2.Equals(swUnitId, StringComparison.InvariantCultureIgnoreCase) != true)
@@ -491,9 +491,9 @@ namespace SoftwareUnitInstaller
 
                             // The key enumerated above was opened read-only; a writable handle is
                             // needed to delete below it.
-                            RegistryKey systemSoftwarePlatformKey = systemSoftwareKey.OpenSubKey(platform2, true);
                             // false: a key that vanished meanwhile is not an error.
-                            systemSoftwarePlatformKey.DeleteSubKeyTree(swUnitId, false);
+                            using (RegistryKey systemSoftwarePlatformKey = systemSoftwareKey.OpenSubKey(platform2, true))
+                                systemSoftwarePlatformKey.DeleteSubKeyTree(swUnitId, false);
                         }
                         catch (Exception ex)
                         {
@@ -985,10 +985,11 @@ namespace SoftwareUnitInstaller
                     // don't remove files copied from patchbase
 
                     // delete sub directories
-                    if (systemSoftwareDirCreateStarted)
+                    if (systemSoftwareDirCreateStarted && LongPathDirectory.Exists(systemSoftwareDir))
                     {
                         // The rollback is best effort: every top-level entry is deleted, then the
-                        // directory, and the results are ignored.
+                        // directory, and the results are ignored. A directory whose creation failed
+                        // has nothing to delete.
                         var files = LongPathDirectory.EnumerateDirectories(systemSoftwareDir, null, SearchOption.TopDirectoryOnly);
 
                         foreach (var systemSubDir in files)
@@ -1149,12 +1150,10 @@ namespace SoftwareUnitInstaller
                     //Checks systemsoftware version evtl. RegistryRemoveSwUnitFromSystemVersion used instead
                     if (!string.IsNullOrEmpty(systemSoftwareBaseName))
                     {
-                        RegistryKey localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
-                                                                              RegistryView.Registry32);
-
-                        RegistryKey softwareUnitsKey =
-                            localMachineKey.OpenSubKey("SOFTWARE\\Talteto Automation\\EVVARIO\\SoftwareUnits");
-
+                        using (RegistryKey localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
+                                                                              RegistryView.Registry32))
+                        using (RegistryKey softwareUnitsKey =
+                            localMachineKey.OpenSubKey("SOFTWARE\\Talteto Automation\\EVVARIO\\SoftwareUnits"))
                         foreach (string systemSoftwareId2 in softwareUnitsKey.GetSubKeyNames())
                         {
                             if (systemSoftwareId2.Equals(systemSoftwareName, StringComparison.InvariantCultureIgnoreCase) !=
@@ -1165,7 +1164,7 @@ namespace SoftwareUnitInstaller
 
                             allElementsInPatchSys = true;
 
-                            RegistryKey systemSoftwareKey = softwareUnitsKey.OpenSubKey(systemSoftwareId2);
+                            using (RegistryKey systemSoftwareKey = softwareUnitsKey.OpenSubKey(systemSoftwareId2))
                             foreach (string platform2 in systemSoftwareKey.GetSubKeyNames())
                             {
                                 if (platform2.Equals(swUnitPlatform, StringComparison.InvariantCultureIgnoreCase) != true)
@@ -1175,7 +1174,7 @@ namespace SoftwareUnitInstaller
                                     break;
                                 }
 
-                                RegistryKey platformKey = systemSoftwareKey.OpenSubKey(platform2);
+                                using (RegistryKey platformKey = systemSoftwareKey.OpenSubKey(platform2))
                                 foreach (string swId2 in platformKey.GetSubKeyNames())
                                 {
                                     if (swId2.Equals(swUnitId, StringComparison.InvariantCultureIgnoreCase) != true)

@@ -196,6 +196,13 @@ namespace Setup.Tests
 
             Assert.Empty(Installer.GetAvailableSystemVersions());
             Assert.False(Directory.Exists(Data("Motion_1.0.0_x64")));
+
+            // A set directory that can't be created leaves nothing to roll back but the data.
+            Directory.Delete(Path.Combine(mStorage, "SystemSoftware"), true);
+            File.WriteAllText(Path.Combine(mStorage, "SystemSoftware"), "");
+            Installer.SystemVersion = "Set1";
+            Assert.Equal(Installer.TResult.eResultCreateSystemSoftwareDirFailed, Installer.InstallSwUnit());
+            Assert.False(Directory.Exists(Data("Motion_1.0.0_x64")));
         }
 
         [Fact]

@@ -80,6 +80,22 @@ namespace Setup.Tests
             mWizard.Back();
             Assert.Same(pages[0], mWizard.CurrentStep);
             Assert.Equal(new[] { "Welcome", "Check", "Ready", "Welcome" }, mShown);
+
+            // A page added twice is left from the place the wizard stands on, also after Back.
+            var twice = new Wizard(new Product());
+            var again = new Page("Again");
+            foreach (var page in new[] { again, new Page("Between"), again, new Page("Last") })
+            {
+                twice.AddStep(page);
+            }
+            twice.Next();
+            twice.Next();
+            twice.Next();
+            twice.Next();
+            Assert.Equal("Last", twice.CurrentStep.Title);
+            twice.Back();
+            twice.Next();
+            Assert.Equal("Last", twice.CurrentStep.Title);
         }
 
         [Fact]
@@ -101,6 +117,18 @@ namespace Setup.Tests
             Assert.Same(first, mWizard.CurrentStep);
             mWizard.ClearPendingSteps();
             Assert.False(mWizard.CanNext());
+
+            // A pending page that also stands before the current one is dropped only behind it.
+            var clear = new Wizard(new Product());
+            var shared = new Page("Shared");
+            clear.AddStep(shared);
+            clear.AddStep(new Page("Current"));
+            clear.AddStep(shared);
+            clear.Next();
+            clear.Next();
+            clear.ClearPendingSteps();
+            Assert.False(clear.CanNext());
+            Assert.True(clear.CanBack());
         }
 
         [Fact]

@@ -27,10 +27,11 @@ namespace _Talteto.Setup.Controls.Pages
 
 
         /// <summary>
-        /// Finds every loaded type that implements IRequirement, creates it with its parameterless
-        /// constructor and runs its check on a worker thread. The requirement page is inserted only
-        /// when at least one check fails. It then receives every requirement found, passing ones
-        /// included.
+        /// Finds every loaded type that implements IRequirement and can be created with a public
+        /// parameterless constructor, creates it and runs its check on a worker thread. Of an
+        /// assembly with types that fail to load, the loaded ones are searched. The requirement
+        /// page is inserted only when at least one check fails. It then receives every requirement
+        /// found, passing ones included.
         /// </summary>
         private void CheckRequirements()
         {
@@ -41,9 +42,19 @@ namespace _Talteto.Setup.Controls.Pages
             {
                 foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
-                    foreach (Type type in asm.GetTypes())
+                    Type[] types;
+                    try
                     {
-                        if (type.GetInterface("IRequirement") != null)
+                        types = asm.GetTypes();
+                    }
+                    catch (ReflectionTypeLoadException ex)
+                    {
+                        types = ex.Types;
+                    }
+                    foreach (Type type in types)
+                    {
+                        if (type != null && !type.IsAbstract && (type.IsValueType || type.GetConstructor(Type.EmptyTypes) != null)
+                            && type.GetInterface("IRequirement") != null)
                         {
                             IRequirement requirement = Activator.CreateInstance(type) as IRequirement;
                             if (requirement != null)

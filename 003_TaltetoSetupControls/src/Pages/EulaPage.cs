@@ -254,8 +254,10 @@ namespace _Talteto.Setup.Controls.Pages
                                                 // handler.
                                                 if (string.IsNullOrWhiteSpace(lEulaHelper.Path))
                                                 {
-                                                    // create temp path
+                                                    // create temp path; only its name is kept, for
+                                                    // the .rtf file below
                                                     lEulaHelper.Path = Path.GetTempFileName();
+                                                    File.Delete(lEulaHelper.Path);
                                                 }
 
                                                 // write rtf to temp path

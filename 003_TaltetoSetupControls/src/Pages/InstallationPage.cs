@@ -113,19 +113,24 @@ namespace _Talteto.Setup.Controls.Pages
                     // deleted.
                     string msiSaveFile = Path.GetTempFileName();
 
-                    // save the msi state to file to free the installer
-                    MsiConnection.Instance.SaveToFile(msiSaveFile);
-                    // and close the msi connection
-                    MsiConnection.Instance.CloseCurrent();
-
-                    (Wizard.ProductInformation as IProductInformation2).PreInstallation(mInstallMode);
-
-                    // open the saved msi state
-                    MsiConnection.Instance.OpenFromFile(msiSaveFile);
-
-                    if (File.Exists(msiSaveFile))
+                    try
                     {
-                        File.Delete(msiSaveFile);
+                        // save the msi state to file to free the installer
+                        MsiConnection.Instance.SaveToFile(msiSaveFile);
+                        // and close the msi connection
+                        MsiConnection.Instance.CloseCurrent();
+
+                        (Wizard.ProductInformation as IProductInformation2).PreInstallation(mInstallMode);
+
+                        // open the saved msi state
+                        MsiConnection.Instance.OpenFromFile(msiSaveFile);
+                    }
+                    finally
+                    {
+                        if (File.Exists(msiSaveFile))
+                        {
+                            File.Delete(msiSaveFile);
+                        }
                     }
                 }
 
@@ -183,7 +188,7 @@ namespace _Talteto.Setup.Controls.Pages
                 }
                 else
                 {
-                    error = new ErrorMessage("Fatal Error", ex.Message ?? "", MsiConnection.Instance != null ? MsiConnection.Instance.LogFile : null, "");
+                    error = new ErrorMessage("Fatal Error", ex.Message ?? "", "", MsiConnection.Instance != null ? MsiConnection.Instance.LogFile : null);
                 }
 
                 // This may already run on the UI thread, where the wizard steps are changed

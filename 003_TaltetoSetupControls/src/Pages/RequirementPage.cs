@@ -170,6 +170,7 @@ namespace _Talteto.Setup.Controls.Pages
             }
             else
             {
+                this.IsPageComplete = false;
                 this.mRefreshButton.Visibility = Visibility.Visible;
             }
 

@@ -410,29 +410,34 @@ namespace _Talteto.Setup
 
                     //save to temporary file
                     var file = Path.GetTempFileName();
-                    MsiConnection.Instance.SaveToFile(file);
-                    MsiConnection.Instance.CloseAll();
-
-                    productInfo?.PreInstallation(installationMode);
-
-                    //
-                    //wait for msi release
-                    //
-                    MsiConnection.Instance.CloseAll();
-
-                    // Waits up to 30 seconds for msiexec; a timeout aborts as
-                    // SilentInstallationError.
-                    if (!ServiceHelper.IsMsiExecFree(new TimeSpan(0, 0, 0, 30)))
+                    try
                     {
-                        throw new Exception("Another installation already in progress!\n Please restart the installation");
+                        MsiConnection.Instance.SaveToFile(file);
+                        MsiConnection.Instance.CloseAll();
+
+                        productInfo?.PreInstallation(installationMode);
+
+                        //
+                        //wait for msi release
+                        //
+                        MsiConnection.Instance.CloseAll();
+
+                        // Waits up to 30 seconds for msiexec; a timeout aborts as
+                        // SilentInstallationError.
+                        if (!ServiceHelper.IsMsiExecFree(new TimeSpan(0, 0, 0, 30)))
+                        {
+                            throw new Exception("Another installation already in progress!\n Please restart the installation");
+                        }
+                        //reopen msi
+                        MsiConnection.Instance.OpenFromFile(file);
                     }
-                    //reopen msi
-                    MsiConnection.Instance.OpenFromFile(file);
-
-                    //delete file
-                    if (File.Exists(file))
+                    finally
                     {
-                        File.Delete(file);
+                        //delete file, also when a step above throws
+                        if (File.Exists(file))
+                        {
+                            File.Delete(file);
+                        }
                     }
                 }
 

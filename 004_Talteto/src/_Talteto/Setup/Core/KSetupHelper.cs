@@ -99,7 +99,7 @@ namespace _Talteto.Setup.Core
                     if (method != null)
                     {
                         // INSTALLLOGMODE is a '|'-separated list of names. "ERROR|WARNING" gives
-                        // 0x2 | 0x4 = 0x6. An unknown name makes Enum.Parse throw.
+                        // 0x2 | 0x4 = 0x6. An unknown name is skipped.
                         var logMode = 0;
                         if (CommandLineParser.SetupOptions.ContainsKey("INSTALLLOGMODE"))
                         {
@@ -108,10 +108,10 @@ namespace _Talteto.Setup.Core
                             {
                                 foreach (var option in options)
                                 {
-                                    var parsed = (INSTALLLOGMODE)Enum.Parse(typeof(INSTALLLOGMODE), option.ToUpper());
                                     // A numeric entry parses to any value, so IsDefined drops
                                     // numbers that are not a single named flag, such as "3".
-                                    if (Enum.IsDefined(typeof(INSTALLLOGMODE), parsed))
+                                    if (Enum.TryParse(option.ToUpper(), out INSTALLLOGMODE parsed)
+                                        && Enum.IsDefined(typeof(INSTALLLOGMODE), parsed))
                                     {
                                         logMode |= (int)parsed;
                                     }

@@ -53,6 +53,7 @@ namespace _Talteto.Setup.Core
 
             if (serviceHandle == IntPtr.Zero)
             {
+                CloseServiceHandle(scManagerHandle);
                 throw new ExternalException("Open Service Error");
             }
 
@@ -78,6 +79,8 @@ namespace _Talteto.Setup.Core
                 int nError = Marshal.GetLastWin32Error();
                 var win32Exception =
                     new System.ComponentModel.Win32Exception(nError);
+                CloseServiceHandle(serviceHandle);
+                CloseServiceHandle(scManagerHandle);
                 throw new ExternalException("Could not change service start type: "
                                             + win32Exception.Message);
             }
@@ -131,8 +134,9 @@ namespace _Talteto.Setup.Core
 
         /// <summary>
         /// Waits up to maxWaitTime for the global _MSIExecute mutex, and true means it was obtained
-        /// or does not exist. Ownership gained by the wait is released before returning, so this
-        /// check does not hold up a later install.
+        /// or does not exist. Ownership gained by the wait is released, which needs the modify
+        /// right, and the handle closed before returning, so this check does not hold up a later
+        /// install.
         /// </summary>
         public static bool IsMsiExecFree(TimeSpan maxWaitTime)
         {
@@ -140,7 +144,7 @@ namespace _Talteto.Setup.Core
             bool free = false;
             try
             {
-                mutex = Mutex.OpenExisting("Global\\_MSIExecute", MutexRights.Synchronize);
+                mutex = Mutex.OpenExisting("Global\\_MSIExecute", MutexRights.Synchronize | MutexRights.Modify);
                 free = mutex.WaitOne(maxWaitTime, false);
             }
             catch (WaitHandleCannotBeOpenedException)
@@ -156,6 +160,7 @@ namespace _Talteto.Setup.Core
             {
                 if (mutex != null && free)
                     mutex.ReleaseMutex();
+                mutex?.Dispose();
             }
             return free;
         }

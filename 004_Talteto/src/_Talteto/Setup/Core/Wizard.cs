@@ -18,6 +18,11 @@ namespace _Talteto.Setup.Core
         /// order. ClearPendingSteps resets it.
         /// </summary>
         private IWizardPage mLastInserted;
+        /// <summary>
+        /// The list node of the current page, so a page added twice is found at the place the
+        /// wizard stands on and not at its first place in the list.
+        /// </summary>
+        private LinkedListNode<IWizardPage> mCurrentNode;
 
         public Stack<IWizardPage> StepHistory { get; }
 
@@ -67,9 +72,9 @@ namespace _Talteto.Setup.Core
         {
             // Drops every page after the current one. If CurrentStep is null or not in the list,
             // nothing is removed.
-            LinkedListNode<IWizardPage> _InternalStep = mStepList.Find(CurrentStep);
+            LinkedListNode<IWizardPage> _InternalStep = FindCurrentNode();
             while (_InternalStep?.Next != null)
-                mStepList.Remove(_InternalStep.Next.Value);
+                mStepList.Remove(_InternalStep.Next);
             mLastInserted = null;
         }
 
@@ -88,7 +93,7 @@ namespace _Talteto.Setup.Core
                 // Inserts behind the previously added step, or behind the current one for the
                 // first. If neither is in the list, the step is not added, but it still becomes
                 // mLastInserted.
-                LinkedListNode<IWizardPage> internalStep = mStepList.Find(mLastInserted ?? CurrentStep);
+                LinkedListNode<IWizardPage> internalStep = mLastInserted != null ? mStepList.Find(mLastInserted) : FindCurrentNode();
                 if (internalStep != null)
                     mStepList.AddAfter(internalStep, step);
             }
@@ -112,7 +117,7 @@ namespace _Talteto.Setup.Core
                 return false;
 
             // find previous page that is not Transitionary
-            LinkedListNode<IWizardPage> node = mStepList.Find(CurrentStep);
+            LinkedListNode<IWizardPage> node = FindCurrentNode();
             node = node?.Previous;
             // Transitional pages are passed over so Back lands on a real page.
             while (node != null && (node.Value.WizardPageType == PageType.Transitionary || node.Value.WizardPageType == PageType.TransitionaryOnetime))
@@ -135,11 +140,17 @@ namespace _Talteto.Setup.Core
             // OnMoveBack can veto the move by returning false.
             if (CanBack() && CurrentStep.OnMoveBack())
             {
+                LinkedListNode<IWizardPage> node = FindCurrentNode()?.Previous;
                 CurrentStep = StepHistory.Pop();
                 
                 // remove all Transitionary and TransitionaryOnetime pages from the history
                 while (CurrentStep != null && (CurrentStep.WizardPageType == PageType.Transitionary || CurrentStep.WizardPageType == PageType.TransitionaryOnetime))
                     CurrentStep = StepHistory.Pop();
+
+                // the node of the page returned to, the nearest one before the page left
+                while (node != null && node.Value != CurrentStep)
+                    node = node.Previous;
+                mCurrentNode = node;
 
                 // If OnEntering returns false, CurrentStep has already changed, but StepChanged is
                 // not raised.
@@ -150,7 +161,7 @@ namespace _Talteto.Setup.Core
 
         public bool IsNextInstallPage()
         {
-            LinkedListNode<IWizardPage> node = mStepList.Find(CurrentStep)?.Next;
+            LinkedListNode<IWizardPage> node = FindCurrentNode()?.Next;
             if (node == null)
                 return false;
 
@@ -159,7 +170,7 @@ namespace _Talteto.Setup.Core
 
         public bool IsNextRemovePage()
         {
-            LinkedListNode<IWizardPage> node = mStepList.Find(CurrentStep)?.Next;
+            LinkedListNode<IWizardPage> node = FindCurrentNode()?.Next;
             if (node == null)
                 return false;
 
@@ -168,7 +179,7 @@ namespace _Talteto.Setup.Core
 
         public bool CanNext()
         {
-            return mStepList.Find(CurrentStep)?.Next?.Value != null;
+            return FindCurrentNode()?.Next?.Value != null;
         }
 
         public void Next()
@@ -185,10 +196,11 @@ namespace _Talteto.Setup.Core
             {
                 // Pushed before moving so Back can return here.
                 StepHistory.Push(CurrentStep);
-                LinkedListNode<IWizardPage> node = mStepList.Find(CurrentStep);
+                LinkedListNode<IWizardPage> node = FindCurrentNode();
                 node = node?.Next;
                 if (node != null)
                 {
+                    mCurrentNode = node;
                     CurrentStep = node.Value; // use the actual element
                     if (CurrentStep.OnEntering())
                         OnStepChanged();
@@ -267,6 +279,11 @@ namespace _Talteto.Setup.Core
             return default(T);
         }
         #region Private Helpers
+
+        private LinkedListNode<IWizardPage> FindCurrentNode()
+        {
+            return mCurrentNode?.List == mStepList && mCurrentNode.Value == CurrentStep ? mCurrentNode : mStepList.Find(CurrentStep);
+        }
 
         private void InitializeStep(IWizardPage step)
         {
