@@ -32,10 +32,13 @@ namespace Setup.Tests
         }
 
         /// <summary>
-        /// A new process's command line and queued error.
+        /// A new process's command line and queued error. Products of earlier tests are finalized
+        /// first: their finalizer merges the static temporary log into the static log file.
         /// </summary>
         private static void ResetProduct()
         {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             TestState.ResetCommandLine();
             TestState.SetStatic(typeof(Product), "sQueuedException", string.Empty);
         }
