@@ -35,7 +35,7 @@ namespace _Talteto.Setup
                 // Only construction matters here; later steps read the static
                 // CommandLineParser.SetupOptions and SharpSetupArguments, so this must run first.
                 // A parse failure ends setup before any product assembly is loaded.
-                var parser = new CommandLineParser(args);
+                new CommandLineParser(args);
             }
             catch (Exception ex)
             {
@@ -71,9 +71,9 @@ namespace _Talteto.Setup
                 // Only x64 packages can pass, and only on a 64-bit OS; x86 and unknown
                 // always fail here. Values outside these three cases fall through unchecked, and a
                 // missing MSI file skips the check altogether.
-                switch ((int) platform)
+                switch (platform)
                 {
-                    case (int)Helper.Platform.x64:
+                    case Helper.Platform.x64:
                         if (!Environment.Is64BitOperatingSystem)
                         {
                             Trace.WriteLine("Wrong target platform (system: "
@@ -91,8 +91,8 @@ namespace _Talteto.Setup
 
                         break;
 
-                    case (int)Helper.Platform.unknown:
-                    case (int)Helper.Platform.x86:
+                    case Helper.Platform.unknown:
+                    case Helper.Platform.x86:
                         Trace.WriteLine("Wrong target platform (system: "
                                         + (Environment.Is64BitOperatingSystem ? "x64" : "x86")
                                         + " Target: " + platform + ")");
@@ -148,7 +148,7 @@ namespace _Talteto.Setup
 
             if (Helper.IsRestartRequiered)
             {
-                return 3010;
+                return (int)SetupError.RestartRequiered;
             }
 
             return (int)SetupError.Success;
@@ -214,7 +214,7 @@ namespace _Talteto.Setup
             //
             //get custom product info values
             //
-            var productInfo = mProductInformation is IProductInformation2 ? ((IProductInformation2)mProductInformation).CustomProductInfo : null;
+            var productInfo = (mProductInformation as IProductInformation2)?.CustomProductInfo;
             var customProductInfo = new System.Collections.Generic.Dictionary<string, string>();
             if (productInfo == null || !productInfo.ContainsKey("ProductName"))
             {
@@ -268,22 +268,19 @@ namespace _Talteto.Setup
                     using (var sw = new StreamWriter(fs))
                     {
                         //header
-                        var s = "[ProductInfo]";
-                        sw.WriteLine(s);
+                        sw.WriteLine("[ProductInfo]");
 
                         //custom values
                         foreach (var keyValuePair in customProductInfo)
                         {
-                            s = keyValuePair.Key + "=" + keyValuePair.Value;
-                            sw.WriteLine(s);
+                            sw.WriteLine(keyValuePair.Key + "=" + keyValuePair.Value);
                         }
                         //custom values
                         if (productInfo != null)
                         {
                             foreach (var keyValuePair in productInfo)
                             {
-                                s = keyValuePair.Key + "=" + keyValuePair.Value;
-                                sw.WriteLine(s);
+                                sw.WriteLine(keyValuePair.Key + "=" + keyValuePair.Value);
                             }
                         }
                     }
@@ -318,9 +315,9 @@ namespace _Talteto.Setup
                 //
                 KSetupHelper.EnableLogging(MsiConnection.Instance);
 
-                if (mProductInformation is IProductInformation2)
+                if (mProductInformation is IProductInformation2 productInfo2)
                 {
-                    ((IProductInformation2)mProductInformation).PrepareSetup();
+                    productInfo2.PrepareSetup();
                 }
 
                 //
@@ -391,9 +388,9 @@ namespace _Talteto.Setup
                 }
 
                 //call silent preinst actions (silent requirements)
-                if (mProductInformation is IProductInformation3)
+                if (mProductInformation is IProductInformation3 productInfo3)
                 {
-                    var retValue = ((IProductInformation3)mProductInformation).CheckSilentRequirements(installationMode);
+                    var retValue = productInfo3.CheckSilentRequirements(installationMode);
                     // A nonzero result becomes the exit code unless mSetupError is also set; setup
                     // stops before any hook or MSI action.
                     if (retValue != 0)
