@@ -104,7 +104,7 @@ namespace SoftwareUnitInstaller
         /// Applies only to files directly in a unit's main directory.
         /// </summary>
         private static List<string> sSwUnitMainDirFileFilterList = null;
-        private static int SwUnitDirSizeLevel = 0;
+        private static int sSwUnitDirSizeLevel = 0;
         private static string sLastErrorInfo = string.Empty;
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace SoftwareUnitInstaller
             string swUnitType = string.Empty;
             string swUnitPlatform = string.Empty;
 
-            if (!GetSwUnitVersionInfo(swUnitPath, out swUnitVersion, out swUnitIdentifier, out swUnitType, out swUnitPlatform))
+            if (!GetSwUnitVersionInfo(swUnitPath, out swUnitIdentifier, out swUnitVersion, out swUnitType, out swUnitPlatform))
             {
                 sLastErrorInfo = "Get software unit " + swUnitPath + " version info failed (check content)";
                 Logger.Out(sLastErrorInfo);
@@ -720,7 +720,7 @@ namespace SoftwareUnitInstaller
 
             // Incremented on entry and decremented once at the end on every path, because both
             // catches swallow exceptions. This keeps the depth balanced across the recursion.
-            SwUnitDirSizeLevel++;
+            sSwUnitDirSizeLevel++;
 
             // search file in folder
             try
@@ -733,7 +733,7 @@ namespace SoftwareUnitInstaller
 
                     // Level 1 is the directory passed to GetSwUnitSize. Files of the same name in
                     // subdirectories are still counted, and the match is exact and case-sensitive.
-                    if (SwUnitDirSizeLevel == 1)
+                    if (sSwUnitDirSizeLevel == 1)
                     {
                         if (sSwUnitMainDirFileFilterList != null)
                         {
@@ -779,7 +779,7 @@ namespace SoftwareUnitInstaller
                 // ignore
             }
 
-            SwUnitDirSizeLevel--;
+            sSwUnitDirSizeLevel--;
 
             return size;
         }
@@ -990,9 +990,9 @@ namespace SoftwareUnitInstaller
                         // The rollback is best effort: every top-level entry is deleted, then the
                         // directory, and the results are ignored. A directory whose creation failed
                         // has nothing to delete.
-                        var files = LongPathDirectory.EnumerateDirectories(systemSoftwareDir, null, SearchOption.TopDirectoryOnly);
+                        var subDirectories = LongPathDirectory.EnumerateDirectories(systemSoftwareDir, null, SearchOption.TopDirectoryOnly);
 
-                        foreach (var systemSubDir in files)
+                        foreach (var systemSubDir in subDirectories)
                         {
                             DirectoryUtil.DeleteDirectory(systemSubDir, false);
                         }
@@ -1087,8 +1087,8 @@ namespace SoftwareUnitInstaller
                 string metaXmlSwUnitPlatform = "";
 
                 if (GetSwUnitVersionInfo(sSoftwareServiceInfo.dataPath + swUnitTargetDirName,
-                                         out metaXmlSwUnitVersion,
                                          out metaXmlSwUnitIdentifier,
+                                         out metaXmlSwUnitVersion,
                                          out metaXmlSwUnitType,
                                          out metaXmlSwUnitPlatform))
                 {
@@ -1469,10 +1469,10 @@ namespace SoftwareUnitInstaller
             string xpath = "//" + cMetaXmlNamespace + ":" + cMetaXmlIdentifierName;
             try
             {
-                XmlNode productCodeNode = doc.SelectSingleNode(xpath, nsmgr);
+                XmlNode productIdentifierNode = doc.SelectSingleNode(xpath, nsmgr);
                 // A missing node or an empty element leaves a null reference. The resulting
                 // exception is caught and reported as a missing node.
-                swUnitIdentifier = productCodeNode.FirstChild.Value;
+                swUnitIdentifier = productIdentifierNode.FirstChild.Value;
             }
             catch (Exception)
             {
@@ -1480,7 +1480,7 @@ namespace SoftwareUnitInstaller
                 return false;
             }
 
-            xpath = xpath = "//" + cMetaXmlNamespace + ":" + cMetaXmlVersionName;
+            xpath = "//" + cMetaXmlNamespace + ":" + cMetaXmlVersionName;
             try
             {
                 XmlNode productVersionNode = doc.SelectSingleNode(xpath, nsmgr);
@@ -1492,7 +1492,7 @@ namespace SoftwareUnitInstaller
                 return false;
             }
 
-            xpath = xpath = "//" + cMetaXmlNamespace + ":" + cMetaXmlPlatformName;
+            xpath = "//" + cMetaXmlNamespace + ":" + cMetaXmlPlatformName;
             try
             {
                 XmlNode productPlatformNode = doc.SelectSingleNode(xpath, nsmgr);

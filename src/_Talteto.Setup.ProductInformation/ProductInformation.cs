@@ -67,7 +67,7 @@ namespace _Talteto.Setup.ProductInformation
     private SWUInformation mSWUInformation;
 
     #endregion
-    #region Dafault product information
+    #region Default product information
     //-----------------------------------------------------------------------------
     //
     internal const string cProductBaseName = "Software Unit Setup";
@@ -218,8 +218,8 @@ namespace _Talteto.Setup.ProductInformation
 
         mSWUInformation.SWUInstallDir = srcPath;
         //  get the software unit version info of selected source path
-        string swUnitProductCode;
-        if (!SoftwareUnitInstaller.Installer.GetSwUnitVersionInfo(srcPath, out mSWUInformation.SWUName, out mSWUInformation.SWUVersion, out swUnitProductCode, out mSWUInformation.SWUPlatform))
+        string swUnitType;
+        if (!SoftwareUnitInstaller.Installer.GetSwUnitVersionInfo(srcPath, out mSWUInformation.SWUName, out mSWUInformation.SWUVersion, out swUnitType, out mSWUInformation.SWUPlatform))
         {
           Logger.Out("Software unit source path not valid, product code={0}", mSWUInformation.ProductCode);
         }
@@ -318,9 +318,9 @@ namespace _Talteto.Setup.ProductInformation
     {
       get
       {
-        var t = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyCompanyAttribute), true);
+        var attributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyCompanyAttribute), true);
         // Empty when the assembly carries no company attribute.
-        return t.Length > 0 ? ((AssemblyCompanyAttribute) t[0]).Company : string.Empty;
+        return attributes.Length > 0 ? ((AssemblyCompanyAttribute) attributes[0]).Company : string.Empty;
       }
     }
 
@@ -412,8 +412,8 @@ namespace _Talteto.Setup.ProductInformation
     {
       get
       {
-        var CurrentDirectory = Directory.GetCurrentDirectory();
-        var files = _3S.CoDeSys.Utilities.LongPathDirectory.GetFiles(CurrentDirectory, cUninstallIniFile, SearchOption.TopDirectoryOnly);
+        var currentDirectory = Directory.GetCurrentDirectory();
+        var files = _3S.CoDeSys.Utilities.LongPathDirectory.GetFiles(currentDirectory, cUninstallIniFile, SearchOption.TopDirectoryOnly);
         if (files.Length != 1)
         {
           return null;
@@ -484,7 +484,7 @@ namespace _Talteto.Setup.ProductInformation
     }
   }
 
-    #region Instance properties and fuctions
+    #region Instance properties and functions
 
     //-----------------------------------------------------------------------------
 
