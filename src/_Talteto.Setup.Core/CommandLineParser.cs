@@ -19,7 +19,7 @@ namespace _Talteto.Setup.Core
         public CommandLineParser(string[] cmdLine)
         {
             mCmdLine = cmdLine;
-                ParseCommandLine();
+            ParseCommandLine();
         }
 
         private void ParseCommandLine()
@@ -65,7 +65,7 @@ namespace _Talteto.Setup.Core
                 }
                 if (key == "LOGFILE")
                 {
-                    SharpSetupArguments.Add("sssp.logfile=" + sub[1]);
+                    SharpSetupArguments.Add("sssp.logfile=" + value);
                 }
                 switch (key)
                 {
@@ -80,11 +80,11 @@ namespace _Talteto.Setup.Core
                     case "LOGSHARP":
                         if (SetupOptions.ContainsKey(key))
                         {
-                            SetupOptions[key] = sub[1];
+                            SetupOptions[key] = value;
                         }
                         else
                         {
-                            SetupOptions.Add(key, sub[1]);
+                            SetupOptions.Add(key, value);
                         }
                         break;
                 }
@@ -92,11 +92,11 @@ namespace _Talteto.Setup.Core
                 // key keeps its last value.
                 if (MSIOptions.ContainsKey(key))
                 {
-                    MSIOptions[key] = sub[1];
+                    MSIOptions[key] = value;
                 }
                 else
                 {
-                    MSIOptions.Add(key, sub[1]);
+                    MSIOptions.Add(key, value);
                 }
             }
         }

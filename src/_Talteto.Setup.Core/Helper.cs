@@ -36,9 +36,9 @@ namespace _Talteto.Setup.Core
                     platform = Platform.x86;
                     if (string.IsNullOrWhiteSpace(database.SummaryInfo.Template))
                         return platform;
-                    var t = database.SummaryInfo.Template.Split(';');
-                    if (t.Length <= 0) return platform;
-                    switch (t[0].ToLowerInvariant().Trim())
+                    var templateFields = database.SummaryInfo.Template.Split(';');
+                    if (templateFields.Length <= 0) return platform;
+                    switch (templateFields[0].ToLowerInvariant().Trim())
                     {
                         case "x64":
                         case "intel64":

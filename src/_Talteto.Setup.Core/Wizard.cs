@@ -58,7 +58,7 @@ namespace _Talteto.Setup.Core
                     if ((Environment.Is64BitOperatingSystem && targetPlatform != Helper.Platform.x64) ||
                         (!Environment.Is64BitOperatingSystem && targetPlatform != Helper.Platform.x86))
                     {
-                        result = $" ({targetPlatform.ToString()})";
+                        result = $" ({targetPlatform})";
                     }
                 }
 
@@ -72,9 +72,9 @@ namespace _Talteto.Setup.Core
         {
             // Drops every page after the current one. If CurrentStep is null or not in the list,
             // nothing is removed.
-            LinkedListNode<IWizardPage> _InternalStep = FindCurrentNode();
-            while (_InternalStep?.Next != null)
-                mStepList.Remove(_InternalStep.Next);
+            LinkedListNode<IWizardPage> currentNode = FindCurrentNode();
+            while (currentNode?.Next != null)
+                mStepList.Remove(currentNode.Next);
             mLastInserted = null;
         }
 
@@ -165,7 +165,7 @@ namespace _Talteto.Setup.Core
             if (node == null)
                 return false;
 
-            return node.Value?.WizardPageType == PageType.Install ? true : false;
+            return node.Value?.WizardPageType == PageType.Install;
         }
 
         public bool IsNextRemovePage()
@@ -174,7 +174,7 @@ namespace _Talteto.Setup.Core
             if (node == null)
                 return false;
 
-            return node.Value?.WizardPageType == PageType.Remove ? true : false;
+            return node.Value?.WizardPageType == PageType.Remove;
         }
 
         public bool CanNext()
