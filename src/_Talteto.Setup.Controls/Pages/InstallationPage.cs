@@ -120,7 +120,7 @@ namespace _Talteto.Setup.Controls.Pages
                         // and close the msi connection
                         MsiConnection.Instance.CloseCurrent();
 
-                        (Wizard.ProductInformation as IProductInformation2).PreInstallation(mInstallMode);
+                        productInfo2.PreInstallation(mInstallMode);
 
                         // open the saved msi state
                         MsiConnection.Instance.OpenFromFile(msiSaveFile);
@@ -155,12 +155,12 @@ namespace _Talteto.Setup.Controls.Pages
                         throw new MsiException("Installation mode not supported");
                 }
 
-                if (Wizard.ProductInformation is IProductInformation2)
+                if (productInfo2 != null)
                 {
                     // close the session before running post installation tasks
                     MsiConnection.Instance.CloseCurrent();
 
-                    (Wizard.ProductInformation as IProductInformation2).PostInstallation(mInstallMode);
+                    productInfo2.PostInstallation(mInstallMode);
                 }
 
             }
@@ -170,13 +170,12 @@ namespace _Talteto.Setup.Controls.Pages
 
                 // For error code 1602, the message recorded by the progress control wins over the
                 // exception text, but only when one was recorded.
-                if ((ex is MsiException) && (ex as MsiException).ErrorCode == 1602 && mProgress.LastError != null)
+                if (ex is MsiException msiException && msiException.ErrorCode == 1602 && mProgress.LastError != null)
                 {
                     error = mProgress.LastError;
                 }
-                else if (ex is MsiException)
+                else if (ex is MsiException mex)
                 {
-                    MsiException mex = ex as MsiException;
                     string extraInfos = string.Format("ErrorCode: {0}", mex.ErrorCode);
 
                     error = new ErrorMessage(

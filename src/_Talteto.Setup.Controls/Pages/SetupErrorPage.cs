@@ -54,8 +54,8 @@ namespace _Talteto.Setup.Controls.Pages
 
         public void ErrorDetails_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            var errorDialg = new ErrorDetailsDialog(mError);
-            errorDialg.ShowDialog();
+            var errorDialog = new ErrorDetailsDialog(mError);
+            errorDialog.ShowDialog();
         }
     }
 }

@@ -97,24 +97,24 @@ namespace _Talteto.Setup.Controls.Window
 
         private void InitializeComponents()
         {
-            FrameworkElement mMinimizePart = (FrameworkElement)Template.FindName("PART_Minimize", this);
-            mMinimizePart.MouseLeftButtonUp += Minimize;
+            FrameworkElement minimizePart = (FrameworkElement)Template.FindName("PART_Minimize", this);
+            minimizePart.MouseLeftButtonUp += Minimize;
             mCloseHeaderPart = (FrameworkElement)Template.FindName("PART_Close", this);
             mCloseHeaderPart.MouseLeftButtonUp += Close;
-            FrameworkElement mTitlePart = (FrameworkElement)Template.FindName("PART_Title", this);
-            mTitlePart.MouseLeftButtonDown += DragMove;
+            FrameworkElement titlePart = (FrameworkElement)Template.FindName("PART_Title", this);
+            titlePart.MouseLeftButtonDown += DragMove;
 
             // The homepage and YouTube links are optional in the template. Every other part is
             // used without a null check, so a template lacking one fails here.
-            Hyperlink mHomepageLink = (Hyperlink)Template.FindName("PART_Homepage", this);
-            if (mHomepageLink != null)
+            Hyperlink homepageLink = (Hyperlink)Template.FindName("PART_Homepage", this);
+            if (homepageLink != null)
             {
-                mHomepageLink.Click += HyperLink_Click;
+                homepageLink.Click += HyperLink_Click;
             }
-            Hyperlink mYouTubeChannelLink = (Hyperlink)Template.FindName("PART_YouTubeChannel", this);
-            if (mYouTubeChannelLink != null)
+            Hyperlink youTubeChannelLink = (Hyperlink)Template.FindName("PART_YouTubeChannel", this);
+            if (youTubeChannelLink != null)
             {
-                mYouTubeChannelLink.Click += HyperLink_Click;
+                youTubeChannelLink.Click += HyperLink_Click;
             }
             mLoading = (FrameworkElement)Template.FindName("PART_LoadAnimation", this);
             mLoading.Visibility = Visibility.Visible; 
