@@ -140,7 +140,7 @@ namespace _Talteto.Setup.Core
                         var res = method.Invoke(null, new object[] { logMode, logFile, INSTALLLOGATTRIBUTES.INSTALLLOGATTRIBUTES_APPEND });
                         // Only a uint 0 counts as success. Any other result, including a different
                         // return type, falls back to SharpSetup logging.
-                        done = res is uint && (uint)res == 0;
+                        done = res is uint code && code == 0;
                     }
                 }
             }

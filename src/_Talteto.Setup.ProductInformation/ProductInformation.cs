@@ -451,10 +451,9 @@ namespace _Talteto.Setup.ProductInformation
 
         case "ModeSelected":
           // Arguments that are not an installation mode are ignored and add no pages.
-          if (!(argument is InstallationMode))
+          if (!(argument is InstallationMode installMode))
             return;
 
-          var installMode = (InstallationMode) argument;
           switch (installMode)
           {
             case InstallationMode.Install:
